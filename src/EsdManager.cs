@@ -768,6 +768,9 @@ namespace Welridex
 
                 CmsSigner signer = new CmsSigner(certificate);
 
+                // время подписания, его читает verify и пишет saveEsdAs в атрибут Signed
+                signer.SignedAttributes.Add(new Pkcs9SigningTime());
+
                 Encoding utf8 = Encoding.UTF8;
 
                 byte[] content_bytes = Convert.FromBase64String(docContent);
