@@ -189,10 +189,11 @@ namespace Welridex
                 {
                     Utils.logDebug("Получение сертификата подписи...");
 
-                    // The first certificate in the message is taken as the signer's. If there is
-                    // none, signBy keeps its earlier value.
-                    signCertificate = signed_cms.Certificates[0];
-                    setSignBy(Utils.extractCN(signed_cms.Certificates[0].Subject));
+                    // The signer's certificate is the one the first SignerInfo names; the message
+                    // may also carry its issuers, in any order. If there is none, signBy keeps its
+                    // earlier value.
+                    signCertificate = signed_cms.SignerInfos[0].Certificate;
+                    setSignBy(Utils.extractCN(signed_cms.SignerInfos[0].Certificate.Subject));
 
                     Utils.logDebug("Получение сертификата подписи завершено успешно");
                 }

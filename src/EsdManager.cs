@@ -611,7 +611,7 @@ namespace Welridex
                 wr_settings.Indent = true;
                 wr_settings.NewLineOnAttributes = true;
 
-                XmlWriter wr = XmlWriter.Create(in_filename, wr_settings);
+                using XmlWriter wr = XmlWriter.Create(in_filename, wr_settings);
 
                 Utils.logDebug("Подготовка к сохранению завершена успешно");
 

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Welridex;
@@ -322,6 +324,39 @@ public class EsdManagerTests : IDisposable
 
         Assert.False(signature.getIsSignTrue());
         Assert.False(signature.getIsCertificateTrue());
+    }
+
+    // задача 8: подписант — владелец ключа, а не сертификат издателя, стоящий в сообщении первым
+    [Fact]
+    public void VerifyTakesSignerCertificateWhenIssuerIsStoredFirst()
+    {
+        EsdManager manager = new EsdManager();
+
+        manager.loadDocument(writeFile("a.txt", "a"));
+
+        CertificateRequest issuer_request = new CertificateRequest("CN=Издатель", ECDsa.Create(), HashAlgorithmName.SHA256);
+        issuer_request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        X509Certificate2 issuer = issuer_request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
+
+        RSA key = RSA.Create(2048);
+        CertificateRequest request = new CertificateRequest("CN=Иванов Иван", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        X509Certificate2 signer_certificate = request.Create(issuer.SubjectName, X509SignatureGenerator.CreateForECDsa(issuer.GetECDsaPrivateKey()), DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), new byte[] { 1 }).CopyWithPrivateKey(key);
+
+        // сертификаты кодируются как SET OF, более короткий сертификат издателя (ECDSA) идёт первым
+        SignedCms signed_cms = new SignedCms(new ContentInfo(Convert.FromBase64String(manager.getDocContent())), true);
+        CmsSigner signer = new CmsSigner(signer_certificate);
+        signer.Certificates.Add(issuer);
+        signed_cms.ComputeSignature(signer, false);
+
+        DocSignature signature = new DocSignature();
+
+        signature.setSignData(Convert.ToBase64String(Encoding.UTF8.GetBytes(Convert.ToBase64String(signed_cms.Encode()))));
+
+        signature.verify(manager.getDocContent());
+
+        Assert.True(signature.getIsSignTrue());
+        Assert.Equal("Иванов Иван", signature.getSignBy());
+        Assert.Equal(signer_certificate.Thumbprint, signature.getSignCertificate().Thumbprint);
     }
 
     [Theory]
