@@ -259,11 +259,11 @@ namespace Welridex
                                 {
                                     if (isSignDateTrue == false )
                                     {
-                                        Pkcs9SigningTime spkcs = (Pkcs9SigningTime)attribute.Values[0];
+                                        Pkcs9SigningTime signingTimeAttribute = (Pkcs9SigningTime)attribute.Values[0];
 
-                                        DateTime SigningTime = spkcs.SigningTime;
+                                        DateTime signingTime = signingTimeAttribute.SigningTime;
 
-                                        setSignDate(SigningTime.ToString("O"));
+                                        setSignDate(signingTime.ToString("O"));
 
                                         isSignDateTrue = true;
                                         Utils.logDebug("Обнаружен временной штамп подписи.");

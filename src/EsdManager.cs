@@ -529,9 +529,9 @@ namespace Welridex
             {
                 DateTime new_value = DateTime.Parse(value);
 
-                DateTime teg_value = DateTime.Parse(docDate);
+                DateTime current_value = DateTime.Parse(docDate);
 
-                if (DateTime.Compare(new_value, teg_value) != 0)
+                if (DateTime.Compare(new_value, current_value) != 0)
                 {
                     docDate = value;
                     unsaved = true;
