@@ -54,9 +54,7 @@ namespace Welridex
             // file invalid.
             XmlNodeList headerList = document.GetElementsByTagName("Header");
 
-            long headerCnt = headerList.Count;
-
-            if (headerCnt == 1)
+            if (headerList.Count == 1)
             {
                 XmlNode headerNode = headerList.Item(0);
 
@@ -189,9 +187,7 @@ namespace Welridex
 
                         XmlNode signNode = nodeList.Item(nodeId);
 
-                        bool hasChild = signNode.HasChildNodes;
-
-                        if (hasChild == true)
+                        if (signNode.HasChildNodes == true)
                         {
                             int childCount = signNode.ChildNodes.Count;
 
@@ -354,9 +350,7 @@ namespace Welridex
 
                     byte[] document_bytes = File.ReadAllBytes(in_filename);
 
-                    string document_base64 = Convert.ToBase64String(document_bytes);
-
-                    docContent = document_base64;
+                    docContent = Convert.ToBase64String(document_bytes);
 
                     string justFileName = Path.GetFileName(in_filename);
 
